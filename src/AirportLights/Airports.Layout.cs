@@ -66,4 +66,44 @@ namespace AirportLights
             }
         }
     }
+
+    /// <summary>The kinds of light, in the order the summary counts them.</summary>
+    internal enum Kind : byte
+    {
+        Edge, Threshold, Centre, Tdz, Approach, Flasher, Reil, Papi, Taxi, Beacon, Flood,
+    }
+
+    /// <summary>One light: where it stands, which way it faces and how it shows.</summary>
+    internal struct Fixture
+    {
+        public Vector3 P, Dir, PoolPos;
+        public Kind Kind;
+        public float Along, Length, Caution, Intensity, Base, Setting, PoolSize, PoolHeading;
+        public int Seq, SeqCount;
+        public bool Inset, Pool;
+    }
+
+    /// <summary>What a probe found under a spot; the default is unknown ground.</summary>
+    internal struct Ground
+    {
+        public bool Known, Water, Blocked;
+        public float Y;
+    }
+
+    internal enum PropKind { AlsBar, Papi, Tower, FloodPole }
+
+    /// <summary>One structure under the lights.</summary>
+    internal struct PropSpec
+    {
+        public PropKind Kind;
+        public Vector3 Foot;
+        public float Heading, Height, HalfSpan, Scale;
+    }
+
+    /// <summary>A runway's ends and width as measured on the game's pavement.</summary>
+    internal struct RunwayFix
+    {
+        public Vector3 A, B;
+        public float Width;
+    }
 }

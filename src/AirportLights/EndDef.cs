@@ -57,4 +57,8 @@ namespace AirportLights
         public static readonly IslandRef Maywar = new IslandRef { Name = "Maywar Island", Guid = "rygar.sp2.island.maywar",
             CloneName = "SP1_MaywarIsland", StartId = "Classic_MaywarMirage", StartSp1 = new Vector3(61173.85f, 39.17679f, -36631.99f) };
     }
+
+    internal enum Surface { Paved, Unpaved }
+
+    internal enum Approach { None, Malsf, Malsr, Alsf1, Odals, Reil }
 }

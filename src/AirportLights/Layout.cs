@@ -347,6 +347,7 @@ namespace AirportLights
             switch (kind)
             {
                 case Approach.Alsf1:
+                case Approach.Malsr:
                 case Approach.Malsf:
                     bool r = kind == Approach.Malsf;
                     for (int n = 7; n >= 1; n--)

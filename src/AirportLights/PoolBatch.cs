@@ -53,7 +53,7 @@ namespace AirportLights
 
             // Blended, in the transparent queue, so the pools draw over the runway after
             // the opaque geometry.
-            _material = Valdaren.Shared.ParticleMaterials.Create("AirportLights Pools", _texture, blend: true, queue: 3005);
+            _material = Valdaren.Shared.ParticleMaterials.Create("AirportLights Pools", _texture, additive: true, renderQueue: 3005);
             // No container exists now, so every later Ensure retries creating the material.
             if (_material == null)
                 return false;

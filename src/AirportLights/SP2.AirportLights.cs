@@ -13,6 +13,9 @@ using UnityEngine;
 
 namespace AirportLights;
 
+/// <summary>What becomes of an airport's own SP1 runway lights.</summary>
+public enum Sp1LightsMode { Replace, Keep }
+
 /// <summary>Lights the airports the game leaves dark: runway, approach, PAPI, beacon, taxiway and apron lights at
 /// night.</summary>
 [BepInPlugin(Guid, "Airport Lights", "0.3.2")]
@@ -185,7 +188,7 @@ public class Plugin : BaseUnityPlugin
             _status = "Disabled.";
             _field.Hide();
             // _airports is null before any list has been built, so an empty list stands in.
-            _props.Update(_airports ?? new(), cull: false);
+            _props.Update(_airports ?? new(), visible: false);
             if (Time.unscaledTime >= _nextIslandCheck)
             {
                 _nextIslandCheck = Time.unscaledTime + 2f;
@@ -263,7 +266,7 @@ public class Plugin : BaseUnityPlugin
 
         UpdateNight(scene);
         UpdateWeather(scene, cam);
-        _props.Update(_airports, cull: true);
+        _props.Update(_airports, visible: true);
 
         if (_fixturesReset)
         {

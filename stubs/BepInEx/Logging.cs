@@ -1,0 +1,36 @@
+// Stand-in for BepInEx: not the real BepInEx; just enough for the plug-in to run here.
+// Log sources writing "[Level:Source] text" lines to the console.
+using System;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug,
+    }
+
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data) => Console.Out.WriteLine($"[{level}:{SourceName}] {data}");
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+    }
+
+    public static class Logger
+    {
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+    }
+}
