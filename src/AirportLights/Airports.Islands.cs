@@ -162,8 +162,9 @@ namespace AirportLights
                 return $"{def.Name}: the game's SP1 runway lights switched off (replaced).";
             }
             // When the lights are already on, nothing changes and null is returned.
-            if (light.enabled) return null;
+            if (light.enabled && (set == null || set.activeSelf)) return null;
             light.enabled = true;
+            if (set != null) set.SetActive(true);
             return $"{def.Name}: the game's SP1 runway lights given back.";
         }
 
