@@ -320,7 +320,7 @@ namespace UnityEngine
             var q = localPosition + localRotation * Vector3.Scale(localScale, p);
             return _parent == null ? q : _parent.TransformPoint(q);
         }
-        public Vector3 InverseTransformPoint(Vector3 p)
+        internal Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = _parent == null ? p : _parent.InverseTransformPoint(p);
             return DivScale(Quaternion.Inverse(localRotation) * (q - localPosition), localScale);
@@ -330,7 +330,7 @@ namespace UnityEngine
             var q = localRotation * Vector3.Scale(localScale, v);
             return _parent == null ? q : _parent.TransformVector(q);
         }
-        public Vector3 InverseTransformVector(Vector3 v)
+        internal Vector3 InverseTransformVector(Vector3 v)
         {
             var q = _parent == null ? v : _parent.InverseTransformVector(v);
             return DivScale(Quaternion.Inverse(localRotation) * q, localScale);

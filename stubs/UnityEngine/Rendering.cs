@@ -67,19 +67,14 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var v) ? v : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out var v) ? v : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
     }
 
     public class Texture : Object
     {
-        public int width { get; internal set; }
-        public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -92,7 +87,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height;
             pixels = new Color32[width * height];
         }
         internal override void CopyState() => pixels = (Color32[])pixels.Clone();
@@ -118,11 +112,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be width * height.");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color32[] GetPixels32()
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture is not readable.");
-            return (Color32[])pixels.Clone();
-        }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     }
 
@@ -137,7 +126,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public bool isReadable { get; private set; } = true;
         public int vertexCount => vertices_.Count;
-        public Vector3[] vertices => Readable(vertices_.ToArray());
         public int subMeshCount
         {
             get => triangles.Count;
@@ -150,7 +138,6 @@ namespace UnityEngine
             colors_ = new List<Color32>(colors_); triangles = triangles.ConvertAll(t => (int[])t.Clone());
         }
 
-        T Readable<T>(T v) { if (!isReadable) throw new InvalidOperationException("Not allowed to access a mesh that is not readable."); return v; }
         void Write() { if (!isReadable) throw new InvalidOperationException("Not allowed to change a mesh that is not readable."); }
 
         public void SetVertices(List<Vector3> v) { Write(); vertices_ = new List<Vector3>(v); }
@@ -173,7 +160,6 @@ namespace UnityEngine
             triangles[submesh] = tris.ToArray();
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => Readable((int[])triangles[submesh].Clone());
 
         // The box around the vertices.
         public void RecalculateBounds()
