@@ -30,17 +30,10 @@ namespace BepInEx.Configuration
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            CheckName(section, nameof(section));
-            CheckName(key, nameof(key));
             var existing = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
             if (existing != null)
                 return existing as ConfigEntry<T> ?? throw new InvalidOperationException(
                     $"[{section}] {key} is already bound as {existing.SettingType.Name}, not {typeof(T).Name}.");
-            if (!IsSupported(typeof(T)))
-                throw new ArgumentException($"Settings of type {typeof(T).Name} are not supported.");
-            var range = configDescription?.AcceptableValues;
-            if (range != null && range.ValueType != typeof(T))
-                throw new ArgumentException($"The acceptable values of [{section}] {key} are {range.ValueType.Name}, not {typeof(T).Name}.");
 
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
             int i = _unbound.FindIndex(u => u.Section == section && u.Key == key);
@@ -93,14 +86,6 @@ namespace BepInEx.Configuration
                 _unbound.Add((section, key, line.Substring(eq + 1).Trim()));
             }
         }
-
-        private static void CheckName(string name, string what)
-        {
-            if (string.IsNullOrEmpty(name) || name.Trim() != name || name.IndexOfAny(new[] { '=', '[', ']', '#', '\n', '\r' }) >= 0)
-                throw new ArgumentException($"'{name}' can't be a setting's {what}.", what);
-        }
-
-        private static bool IsSupported(Type t) => t == typeof(bool) || t == typeof(int) || t == typeof(float) || t.IsEnum;
 
         internal static bool TryParse(Type t, string s, out object value)
         {
@@ -212,9 +197,6 @@ namespace BepInEx.Configuration
     /// <summary>What values a setting accepts.</summary>
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        internal Type ValueType { get; }
         /// <summary>The nearest acceptable value.</summary>
         internal abstract object Clamp(object value);
         /// <summary>The comment line written above the setting in the file.</summary>
@@ -226,10 +208,8 @@ namespace BepInEx.Configuration
     {
         private readonly T _min, _max;
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null || maxValue == null) throw new ArgumentNullException(minValue == null ? nameof(minValue) : nameof(maxValue));
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue is above maxValue.");
             _min = minValue;
             _max = maxValue;
         }
