@@ -33,13 +33,8 @@ namespace Assets.Scripts
         /// <summary>Stand-in only: the game folder to read from; the working directory when null.</summary>
         public ResourceLoader(string folder = null) => _folder = Path.GetFullPath(folder ?? Directory.GetCurrentDirectory());
 
-        /// <summary>The text of a data file. A missing file throws, or gives null when <paramref name="throwIfMissing"/> is false.</summary>
-        public string LoadText(string path, bool throwIfMissing)
-        {
-            var file = Path.Combine(_folder, path + ".xml");
-            if (!File.Exists(file) && !throwIfMissing) return null;
-            return File.ReadAllText(file);   // FileNotFoundException / DirectoryNotFoundException when missing
-        }
+        /// <summary>The text of a data file; a missing file throws.</summary>
+        public string LoadText(string path, bool throwIfMissing) => File.ReadAllText(Path.Combine(_folder, path + ".xml"));
     }
 
     public class GameWorld : MonoBehaviour

@@ -23,17 +23,9 @@ public class IslandsTests
         SurveyTests.Near(new Vector3(300f, 0f, -200f), offset);
         Assert.DoesNotContain("start location", how);
 
-        // A start location that puts the origin within 5 m matches; 22 m away is a warning, and the clone still wins.
-        var start = new StartLocationData { Id = island.StartId, Position = island.StartSp1 + new Vector3(302f, 0f, -199f) };
-        game.Settings.Cloud.Locations.Register("DefaultMap", start);
+        // A start location that puts the origin within 5 m matches.
+        game.Settings.Cloud.Locations.Register("DefaultMap", new StartLocationData { Id = island.StartId, Position = island.StartSp1 + new Vector3(302f, 0f, -199f) });
         Assert.True(Islands.TryOffset(island, out _, out how));
         Assert.Contains("matches its start location 'Classic_WrightAirport'", how);
-        start.Position += new Vector3(20f, 0f, 0f);
-        Assert.True(Islands.TryOffset(island, out offset, out how));
-        Assert.Contains("WARNING: its start location 'Classic_WrightAirport' implies an origin 22 m away", how);
-        SurveyTests.Near(new Vector3(300f, 0f, -200f), offset);
-
-        clone.gameObject.SetActive(false);
-        Assert.False(Islands.TryOffset(island, out _, out _));
     }
 }

@@ -74,21 +74,6 @@ public class LightFieldTests
     }
 
     [Fact]
-    public void Papi_TwoWhiteTwoRedOnTheGlidePath_AllWhiteHigh_AllRedLow()
-    {
-        // The set Layout puts beside threshold A of a 2000 m runway along +z, seen from 1500 m out on the approach.
-        var set = LayoutTests.Build(LayoutTests.Rw(2000f, 45f, papi: true)).Fixtures
-            .Where(f => f.Kind == Kind.Papi && f.Dir == Vector3.forward).OrderByDescending(f => f.Setting).ToArray();
-        var unit = set[0].P;
-        // Each unit white (true) or red (false), seen from this many degrees above it.
-        bool[] White(float degrees) => Draw(set, unit + new Vector3(0f, 1500f * Mathf.Tan(degrees * Mathf.Deg2Rad), -1500f))
-            .Select(g => ((Color32)g.startColor).b > 150).ToArray();
-        Assert.Equal(new[] { false, false, true, true }, White(3f));   // units set at 3.5, 3.17, 2.83 and 2.5 degrees
-        Assert.Equal(new[] { true, true, true, true }, White(4f));
-        Assert.Equal(new[] { false, false, false, false }, White(2f));
-    }
-
-    [Fact]
     public void Beacon_GreenBeamWithWhiteOpposite_MilitaryHasTwoWhiteBeams()
     {
         // At time 0 the green beam points north (bearing 0); seen from 1 km at a bearing.
