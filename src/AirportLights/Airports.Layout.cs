@@ -76,20 +76,34 @@ namespace AirportLights
     /// <summary>One light: where it stands, which way it faces and how it shows.</summary>
     internal struct Fixture
     {
-        public Vector3 P, Dir, PoolPos;
+        public Vector3 P;
+        public Vector3 Dir;
+        public Vector3 PoolPos;
         public Kind Kind;
-        public float Along, Length, Caution, Intensity, Base, Setting, PoolSize, PoolHeading;
-        public int Seq, SeqCount;
-        public bool Inset, Pool;
+        public float Along;
+        public float Length;
+        public float Caution;
+        public float Intensity;
+        public float Base;
+        public float Setting;
+        public float PoolSize;
+        public float PoolHeading;
+        public int Seq;
+        public int SeqCount;
+        public bool Inset;
+        public bool Pool;
     }
 
     /// <summary>What a probe found under a spot; the default is unknown ground.</summary>
     internal struct Ground
     {
-        public bool Known, Water, Blocked;
+        public bool Known;
+        public bool Water;
+        public bool Blocked;
         public float Y;
     }
 
+    /// <summary>The kinds of structure under the lights: approach-light bar, PAPI housing, beacon tower, flood pole.</summary>
     internal enum PropKind { AlsBar, Papi, Tower, FloodPole }
 
     /// <summary>One structure under the lights.</summary>
@@ -97,13 +111,17 @@ namespace AirportLights
     {
         public PropKind Kind;
         public Vector3 Foot;
-        public float Heading, Height, HalfSpan, Scale;
+        public float Heading;
+        public float Height;
+        public float HalfSpan;
+        public float Scale;
     }
 
     /// <summary>A runway's ends and width as measured on the game's pavement.</summary>
     internal struct RunwayFix
     {
-        public Vector3 A, B;
+        public Vector3 A;
+        public Vector3 B;
         public float Width;
     }
 }

@@ -58,7 +58,9 @@ namespace AirportLights
             CloneName = "SP1_MaywarIsland", StartId = "Classic_MaywarMirage", StartSp1 = new Vector3(61173.85f, 39.17679f, -36631.99f) };
     }
 
+    /// <summary>A runway's surface: paved, or grass and dirt.</summary>
     internal enum Surface { Paved, Unpaved }
 
+    /// <summary>The approach light system at a runway end.</summary>
     internal enum Approach { None, Malsf, Malsr, Alsf1, Odals, Reil }
 }

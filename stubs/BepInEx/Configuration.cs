@@ -185,13 +185,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        /// <summary>Free-form tags for other mods (a settings menu reads its labels and steps from them).</summary>
-        public object[] Tags { get; }
     }
 
     /// <summary>What values a setting accepts.</summary>

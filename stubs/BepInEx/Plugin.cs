@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    /// <summary>Marks a class as a plug-in: its unique GUID, display name and version.</summary>
+    /// <summary>Marks a class as a plug-in: its unique GUID and display name (the version is not kept here).</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
@@ -17,19 +17,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
-    /// <summary>A loaded plug-in: its metadata and its instance.</summary>
+    /// <summary>A loaded plug-in: its metadata.</summary>
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     /// <summary>
@@ -42,7 +39,7 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                        ?? throw new InvalidOperationException($"{GetType().FullName} has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = meta, Instance = this };
+            Info = new PluginInfo { Metadata = meta };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             // The game folder is the working directory.
             Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", meta.GUID + ".cfg"), false);
@@ -74,9 +71,6 @@ namespace BepInEx.Bootstrap
                 _manager = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(_manager);
             }
-            var meta = (BepInPlugin)Attribute.GetCustomAttribute(typeof(T), typeof(BepInPlugin));
-            if (meta != null && PluginInfos.TryGetValue(meta.GUID, out var loaded) && loaded.Instance != null)
-                throw new InvalidOperationException($"A plug-in with GUID {meta.GUID} is already loaded.");
             var plugin = _manager.AddComponent<T>();
             PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
             return plugin;

@@ -14,7 +14,7 @@ namespace Assets.Scripts
 
         /// <summary>The scenery map being flown; null before one is loaded.</summary>
         public MapInfo CurrentMap { get; set; }
-        public GameSettings Settings { get; set; } = new GameSettings();
+        public GameSettings Settings { get; } = new GameSettings();
         public ResourceLoader ResourceLoader { get; set; } = new ResourceLoader();
 
         private void Awake() => Instance = this;
@@ -43,7 +43,7 @@ namespace Assets.Scripts
 
         /// <summary>How far the world has been shifted to keep the camera near the origin: absolute = scene + offset.</summary>
         public Vector3 FloatingOriginOffset { get; set; }
-        public float SeaLevel { get; set; }
+        public float SeaLevel { get; }
 
         private void Awake() => Instance = this;
     }
@@ -53,12 +53,12 @@ namespace Assets.Scripts.Settings
 {
     public class GameSettings
     {
-        public CloudSettings Cloud { get; set; } = new CloudSettings();
+        public CloudSettings Cloud { get; } = new CloudSettings();
     }
 
     public class CloudSettings
     {
-        public StartLocationRegistry Locations { get; set; } = new StartLocationRegistry();
+        public StartLocationRegistry Locations { get; } = new StartLocationRegistry();
     }
 
     /// <summary>Start locations registered per map (by mods, or here by the example).</summary>

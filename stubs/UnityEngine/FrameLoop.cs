@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public static class FrameLoop
     {
-        // Advances the time, then calls Update, then LateUpdate, on every enabled behaviour of an active object.
+        /// <summary>Advances the time, then calls Update, then LateUpdate, on every enabled behaviour of an active object.</summary>
         public static void Step(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -14,14 +14,14 @@ namespace UnityEngine
             Send("LateUpdate");
         }
 
-        // Destroys every live GameObject so a test starts with an empty world; time runs on.
+        /// <summary>Destroys every live GameObject so a test starts with an empty world; time runs on.</summary>
         public static void Reset()
         {
             foreach (var go in GameObject.all.ToArray())
                 if (go) Object.Destroy(go);
         }
 
-        static void Send(string message)
+        private static void Send(string message)
         {
             var list = new List<MonoBehaviour>();
             foreach (var go in GameObject.all)
@@ -33,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    // Unity's Time, advanced only by FrameLoop.Step here.
+    /// <summary>Unity's Time, advanced only by FrameLoop.Step here.</summary>
     public static class Time
     {
         public static float unscaledTime { get; private set; }

@@ -6,22 +6,18 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public class Object
     {
         internal bool destroyed;
-        string _name = "";
+        private string _name = "";
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
 
-        static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
+        private static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
         {
             bool la = Alive(a), lb = Alive(b);
@@ -36,9 +32,8 @@ namespace UnityEngine
             return this == (Object)other;
         }
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => destroyed ? "null" : $"{name} ({GetType().FullName})";
 
-        // Destroyed at once here (Unity waits for the end of the frame).
+        /// <summary>Destroyed at once here (Unity waits for the end of the frame).</summary>
         public static void Destroy(Object obj)
         {
             if (!Alive(obj)) return;
@@ -49,28 +44,18 @@ namespace UnityEngine
         }
         public static void DontDestroyOnLoad(Object target) { }
 
+        /// <summary>A copy of a GameObject with its hierarchy: the plug-in copies no other kind of object.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return (T)(Object)go.CloneTree(parent, worldPositionStays);
-            if (original is Component c)
-            {
-                var clone = c.gameObject.CloneTree(parent, worldPositionStays);
-                int i = c.gameObject.components.IndexOf(c);
-                return (T)(Object)clone.components[i];
-            }
-            var o = (T)original.MemberwiseClone();
-            o.destroyed = false;
-            o.name = original.name + "(Clone)";
-            o.CopyState();
-            return o;
+            if (!(original is GameObject go) || !Alive(go)) throw new ArgumentException("The Object you want to instantiate is null or not a GameObject.");
+            return (T)(Object)go.CloneTree(parent, worldPositionStays);
         }
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
-        // Deep-copies state a member-wise clone would share.
+        /// <summary>Deep-copies state a member-wise clone would share.</summary>
         internal virtual void CopyState() { }
 
-        // Live components (or objects) of type T on active objects.
+        /// <summary>Live components (or objects) of type T on active objects.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var found = new List<T>();
@@ -84,20 +69,20 @@ namespace UnityEngine
         }
     }
 
-    // Message methods (Awake, Update, ...) looked up by name as Unity does, private or public, cached per type.
+    /// <summary>Message methods (Awake, Update, ...) looked up by name as Unity does, private or public, cached per type.</summary>
     internal static class Messages
     {
-        static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> _cache = new Dictionary<(Type, string), MethodInfo>();
         public static MethodInfo Find(Type type, string name)
         {
-            if (cache.TryGetValue((type, name), out var m)) return m;
+            if (_cache.TryGetValue((type, name), out var m)) return m;
             for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
                     null, Type.EmptyTypes, null);
                 if (m != null) break;
             }
-            return cache[(type, name)] = m;
+            return _cache[(type, name)] = m;
         }
         public static void Send(MonoBehaviour b, string name)
         {
@@ -111,7 +96,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        GameObject _go;
+        private GameObject _go;
         public GameObject gameObject => _go;
         internal void Attach(GameObject go) => _go = go;
         public Transform transform => _go?.transform;
@@ -150,7 +135,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public Transform transform { get; private set; }
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
+        public string tag { get; set; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -159,7 +144,7 @@ namespace UnityEngine
             this.name = name;
             transform = new Transform();
             transform.Attach(this);
-            this.components.Add(transform);
+            components.Add(transform);
             all.Add(this);
         }
 
@@ -198,14 +183,14 @@ namespace UnityEngine
             Collect(list, includeInactive);
             return list.ToArray();
         }
-        void Collect<T>(List<T> list, bool includeInactive)
+        private void Collect<T>(List<T> list, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return;
             foreach (var c in components) if (c is T t) list.Add(t);
             foreach (var child in transform.children) child.gameObject.Collect(list, includeInactive);
         }
 
-        // An active object by name; a "a/b" path is matched against the parents' names.
+        /// <summary>An active object by name; a "a/b" path is matched against the parents' names.</summary>
         public static GameObject Find(string name)
         {
             var parts = name.Trim('/').Split('/');
@@ -238,7 +223,9 @@ namespace UnityEngine
             var t = clone.transform;
             if (worldPositionStays)
             {
-                t.localPosition = transform.position; t.localRotation = transform.rotation; t.localScale = transform.lossyScale;
+                t.localPosition = transform.position;
+                t.localRotation = transform.rotation;
+                t.localScale = transform.lossyScale;
                 if (parent != null) t.SetParent(parent, true);
             }
             else if (parent != null) t.SetParent(parent, false);
@@ -246,11 +233,13 @@ namespace UnityEngine
             return clone;
         }
 
-        GameObject CloneRaw(Transform parent)
+        private GameObject CloneRaw(Transform parent)
         {
             var go = new GameObject(name) { layer = layer, tag = tag, activeSelf = activeSelf, hideFlags = hideFlags };
             var t = go.transform;
-            t.localPosition = transform.localPosition; t.localRotation = transform.localRotation; t.localScale = transform.localScale;
+            t.localPosition = transform.localPosition;
+            t.localRotation = transform.localRotation;
+            t.localScale = transform.localScale;
             t.SetParentRaw(parent);
             foreach (var c in components)
             {
@@ -269,14 +258,14 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        Transform _parent;
+        private Transform _parent;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
         internal Transform() { }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
 
         internal void SetParentRaw(Transform p)
         {
@@ -298,8 +287,8 @@ namespace UnityEngine
             position = pos;
         }
 
-        static float Div(float a, float b) => b != 0f ? a / b : 0f;
-        static Vector3 DivScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
+        private static float Div(float a, float b) => b != 0f ? a / b : 0f;
+        private static Vector3 DivScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
 
         public Vector3 position
         {
@@ -337,7 +326,7 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
-        // A child by a "a/b" path of names (inactive children too, as in Unity).
+        /// <summary>A child by a "a/b" path of names (inactive children too, as in Unity).</summary>
         public Transform Find(string path)
         {
             var t = this;

@@ -5,21 +5,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        // The world axis-aligned box around the collider.
+        /// <summary>The world axis-aligned box around the collider.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        // Distance along the (unit) ray to the first surface hit, or false.
+        /// <summary>The first surface hit along the (unit) ray within maxDistance, or false.</summary>
         internal virtual bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit) { hit = default; return false; }
     }
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 size { get; set; }
 
         public override Bounds bounds
         {
@@ -29,9 +27,15 @@ namespace UnityEngine
                 Vector3 e = size * 0.5f, min = default, max = default;
                 for (int i = 0; i < 8; i++)
                 {
-                    var local = center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
+                    var local = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
                     var p = t.TransformPoint(local);
-                    if (i == 0) min = max = p; else { min = Vector3.Min(min, p); max = Vector3.Max(max, p); }
+                    if (i == 0)
+                    {
+                        min = max = p;
+                        continue;
+                    }
+                    min = Vector3.Min(min, p);
+                    max = Vector3.Max(max, p);
                 }
                 var b = new Bounds();
                 b.SetMinMax(min, max);
@@ -39,15 +43,16 @@ namespace UnityEngine
             }
         }
 
-        // Slab method in the box's local space; the ray parameter is the same in both spaces.
+        /// <summary>Slab method in the box's local space; the ray parameter is the same in both spaces.</summary>
         internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
         {
             hit = default;
             var t = transform;
             Vector3 o = t.InverseTransformPoint(origin), d = t.InverseTransformVector(dir);
-            Vector3 lo = center - size * 0.5f, hi = center + size * 0.5f;
+            Vector3 hi = size * 0.5f, lo = -hi;
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            int axis = -1; float sign = 0;
+            int axis = -1;
+            float sign = 0;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-12f)
@@ -57,36 +62,47 @@ namespace UnityEngine
                 }
                 float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 float s = -1;
-                if (t1 > t2) { var x = t1; t1 = t2; t2 = x; s = 1; }
-                if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
+                if (t1 > t2)
+                {
+                    (t1, t2) = (t2, t1);
+                    s = 1;
+                }
+                if (t1 > tmin)
+                {
+                    tmin = t1;
+                    axis = i;
+                    sign = s;
+                }
                 if (t2 < tmax) tmax = t2;
                 if (tmin > tmax) return false;
             }
             // A ray starting inside the box does not hit it, as in Unity.
             if (axis < 0 || tmin < 0 || tmin > maxDistance) return false;
             Vector3 n = Vector3.zero, u = Vector3.zero, v = Vector3.zero;
-            n[axis] = sign; u[(axis + 1) % 3] = 1; v[(axis + 2) % 3] = 1;
+            n[axis] = sign;
+            u[(axis + 1) % 3] = 1;
+            v[(axis + 2) % 3] = 1;
             var wn = Vector3.Cross(t.TransformVector(u), t.TransformVector(v)).normalized;
             if (Vector3.Dot(wn, t.TransformVector(n)) < 0) wn = -wn;
-            hit = new RaycastHit { point = origin + dir * tmin, normal = wn, distance = tmin, m_Collider = this };
+            hit = new RaycastHit { point = origin + dir * tmin, normal = wn, distance = tmin, _collider = this };
             return true;
         }
     }
 
     public struct RaycastHit
     {
-        internal Collider m_Collider;
+        internal Collider _collider;
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => m_Collider;
+        public Collider collider => _collider;
     }
 
     public static class Physics
     {
-        // Hits nearest first; returns how many were written (at most hits.Length). No trigger colliders here.
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        /// <summary>Hits nearest first; returns how many were written (at most results.Length). No trigger colliders here.</summary>
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var dir = direction.normalized;
             if (dir == Vector3.zero || results == null) return 0;
@@ -95,7 +111,7 @@ namespace UnityEngine
             {
                 if (!go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
                 foreach (var c in go.components)
-                    if (c is Collider col && col.enabled && col.Cast(origin, dir, maxDistance, out var hit))
+                    if (c is Collider col && col.Cast(origin, dir, maxDistance, out var hit))
                         found.Add(hit);
             }
             found.Sort((a, b) => a.distance.CompareTo(b.distance));
