@@ -33,7 +33,7 @@ public static class World
 
         // Ground: thin boxes on the terrain layer under Daland (along its runway) and Migicovsky.
         Box("Daland Ground", null, new Vector3(8698.68f, 27.5f, 752.96f), 117.07f, new Vector3(400f, 1f, 1700f));
-        Box("Migicovsky Ground", null, new Vector3(8485f, 454.8f, -28110f), 0f, new Vector3(300f, 1f, 1400f));
+        Box("Migicovsky Ground", null, new Vector3(8485f, 454.8f, -28110f), 90f, new Vector3(300f, 1f, 1400f));
         Loader = new GameObject("ProximityLoader");
         Loader.AddComponent<ProximityLoader>();
         var dalandBase = Place("DalandBase", Loader.transform, Vector3.zero, 0f);

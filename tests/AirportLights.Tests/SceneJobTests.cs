@@ -77,7 +77,8 @@ public class SceneJobTests
                         "1 night switch(es); night scripts: EnableGameObjectsAtNightScript", Host.Log);
         Assert.Contains("start location 'Hangar Ramp' (Ramp) at (8539.3, 28.5, 800.7) heading 117: 100 m along / 30 m right of threshold 12", Host.Log);
         Assert.Contains("(Migicovsky09) at (8240.0, 455.8, -28110.0) heading 90: 30 m along / 0 m right of threshold 09", Host.Log);
-        Assert.Matches(@"Migicovsky Airfield, grass strip:\s+runway 09/27:\s+strip probe: flat ground from 130 to 420 m along the table's centreline \(table: 0 to 550 m\)", Host.Log);
+        Assert.Matches(@"Migicovsky Airfield, grass strip:\s+runway 09/27:\s+strip probe: flat ground from -200 to 750 m along the table's centreline \(table: 0 to 550 m\)", Host.Log);
+        Assert.Equal("35 lights, surveyed", Host.Rows()["Migicovsky Airfield"]);
     }
 
     [Fact]
