@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Enviro;
 using UnityEngine;
 using Xunit;
 
@@ -53,7 +56,7 @@ public class JobTests
     {
         Host.Start();
         var file = File.ReadAllText(Host.ConfigFile);
-        Assert.Equal(16, System.Text.RegularExpressions.Regex.Matches(file, @"^\w+ = ", System.Text.RegularExpressions.RegexOptions.Multiline).Count);
+        Assert.Equal(16, Regex.Matches(file, @"^\w+ = ", RegexOptions.Multiline).Count);
         Assert.Contains("Airport Lights 0.3.2 loaded.", Host.Log);
 
         Host.Start(config: file.Replace("Brightness = 1.5", "Brightness = 9").Replace("RealLights = 2", "RealLights = 1"));
@@ -172,7 +175,7 @@ public class JobTests
         Assert.Equal(8, tops.Sum(t => Look.Near(t, 3f).Length)); // two heads a pole
         Assert.Equal(4, Host.Particles("AirportLights Pools").Length);
         int[] Spots() => GameObject.Find("AirportLights Real Lights").GetComponentsInChildren<Light>().Where(l => l.enabled)
-            .Select(l => System.Array.FindIndex(tops, t => (l.transform.position + World.Offset - t).magnitude < 1.5f)).OrderBy(i => i).ToArray();
+            .Select(l => Array.FindIndex(tops, t => (l.transform.position + World.Offset - t).magnitude < 1.5f)).OrderBy(i => i).ToArray();
         Assert.Equal(new[] { 2, 3 }, Spots());
         Plugin.RealLights.Value = 4;
         Host.Run(0.1f);
@@ -218,7 +221,7 @@ public class JobTests
     }
 
     [Fact]
-    public void BrightnessAndWeather()
+    public void BrightnessAndWeather_ScaleTheGlows_NightFollowsTheDay_LowVisibilityTurnsUp_CloudsDim()
     {
         Host.Start(); Host.Run(10);
         var tint = GameObject.Find("AirportLights Lights").GetComponent<ParticleSystemRenderer>().sharedMaterial;
@@ -242,12 +245,16 @@ public class JobTests
         Host.Camera(new Vector3(6683f, 2500f, 1783f), Look.T12);
         Host.Run(0.1f);
         Assert.Equal("lights at 70%", Host.Rows()["Above clouds"]);
-        var sky = new GameObject("Enviro").AddComponent<Enviro.EnviroManager>();
+        var sky = new GameObject("Enviro").AddComponent<EnviroManager>();
         try
         {
             sky.VolumetricClouds = new() { settingsLayer1 = new() { coverage = 0f, bottomCloudsHeight = 1000f, topCloudsHeight = 2000f } };
             Host.Run(0.1f);
             Assert.Equal("lights at 15%", Host.Rows()["Above clouds"]);
+            // The sky system's layer above the camera replaces the environment's below it: no dimming.
+            sky.VolumetricClouds.settingsLayer1 = new() { coverage = 0f, bottomCloudsHeight = 3000f, topCloudsHeight = 4000f };
+            Host.Run(0.1f);
+            Assert.False(Host.Rows().ContainsKey("Above clouds"));
         }
         finally { sky.VolumetricClouds = null; }
     }

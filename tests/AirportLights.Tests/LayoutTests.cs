@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -202,7 +203,7 @@ public class LayoutTests
     }
 
     /// <summary>Floats compared to 0.05.</summary>
-    internal sealed class Tol : System.Collections.Generic.IEqualityComparer<float>
+    internal sealed class Tol : IEqualityComparer<float>
     {
         public bool Equals(float x, float y) => Mathf.Abs(x - y) < 0.05f;
         public int GetHashCode(float v) => 0;

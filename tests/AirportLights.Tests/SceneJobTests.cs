@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Assets.Scripts;
 using Assets.Scripts.Flight;
@@ -118,7 +119,7 @@ public class SceneJobTests
 
     sealed class FailingLog(TextWriter inner) : TextWriter
     {
-        public override System.Text.Encoding Encoding => inner.Encoding;
+        public override Encoding Encoding => inner.Encoding;
         public override void WriteLine(string value) =>
             inner.WriteLine(value.Contains("airport(s) to light") ? throw new IOException("the log failed") : value);
     }

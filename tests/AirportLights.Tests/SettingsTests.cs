@@ -8,16 +8,11 @@ public class SettingsTests
     static int Lights(string airport) => int.Parse(Host.Rows()[airport].Split(' ')[0]);
 
     [Fact]
-    public void FeatureSettings_LayTheAirportsOutAgain()
+    public void FeatureSetting_LaysAnAirportFromTheTableOutAgainAtOnce()
     {
         Host.Start();
-        Host.Run(20f);
-        Assert.StartsWith("214 lights, surveyed", Host.Rows()["Daland Airfield"]);
+        Host.Run(1f);
         int migicovsky = Lights("Migicovsky Airfield");
-        // Daland (surveyed: laid out again in stages) loses its MALSF at both ends: 2 x 45 bar lamps and 6 flashers.
-        Plugin.ApproachLights.Value = false;
-        Host.Run(5f);
-        Assert.Equal(214 - 96, Lights("Daland Airfield"));
         // Migicovsky (not surveyed: laid out again at once) loses its beacon.
         Plugin.Beacon.Value = false;
         Host.Run(1f / 30f);

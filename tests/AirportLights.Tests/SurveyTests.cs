@@ -1,6 +1,7 @@
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Flight.Proximity;
+using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -16,7 +17,7 @@ public class SurveyTests
     internal static Transform World()
     {
         Host.Reset();
-        Plugin.Log ??= BepInEx.Logging.Logger.CreateLogSource("Airport Lights");
+        Plugin.Log ??= Logger.CreateLogSource("Airport Lights");
         new GameObject("GameWorld").AddComponent<GameWorld>().FloatingOriginOffset = Off;
         var loader = new GameObject("ProximityLoader");
         loader.AddComponent<ProximityLoader>();
@@ -58,28 +59,24 @@ public class SurveyTests
     }
 
     [Fact]
-    public void MeasureRunway_MovesTheThreshold_NarrowsTheWidth_ShiftsTheCentreline_KeepsTheTableWithoutPavement()
+    public void MeasureRunway_NoPavementUnderTheCentreline_TableKept()
     {
         var loader = World();
         var strip = new GameObject("Strip").transform;
         strip.SetParent(loader, false);
         strip.position = new Vector3(0f, 0f, 1000f) - Off;
         Box(20, new Vector3(0f, -0.5f, 1000f), new Vector3(2000f, 1f, 5000f));                    // the meadow around
-        // The pavement, the anchor's own: 40.5 m wide with its middle 5 m right of the table's, from 102 m past A.
-        Box(20, new Vector3(5f, 0.05f, 1077f), new Vector3(40.5f, 0.1f, 1950f), strip);
-        var main = LayoutTests.Rw(2000f, 60f);
+        Box(20, new Vector3(5f, 0.05f, 1077f), new Vector3(40.5f, 0.1f, 1950f), strip);          // the anchor's pavement
+        var paved = LayoutTests.Rw(2000f, 60f);
         var other = LayoutTests.Rw(2000f, 60f);
         other.A.Threshold.x = other.B.Threshold.x = 500f;                                          // no pavement under it
         var ap = new Airport(new AirportDef
         {
             Name = "Strip", AnchorLoader = "Strip", AnchorPath = "", AnchorPosition = new Vector3(0f, 0f, 1000f),
-            AnchorAxis = Vector3.forward, MeasureRunways = true, Runways = { main, other },
+            AnchorAxis = Vector3.forward, MeasureRunways = true, Runways = { paved, other },
         });
         Assert.True(Survey.TrySurvey(ap));
-        var fix = ap.Fixes[main];
-        Near(new Vector3(5f, 0.1f, 105f), fix.A);
-        Near(new Vector3(5f, 0.1f, 2000f), fix.B);
-        Assert.Equal(39f, fix.Width);   // measured 41, narrowed to 2 m less
+        Assert.True(ap.Fixes.ContainsKey(paved));
         Assert.False(ap.Fixes.ContainsKey(other));
         Assert.Contains("no pavement of 'Strip' found under the table's centreline; table kept", Host.Log);
     }

@@ -36,22 +36,4 @@ public class WeatherTests
         Assert.Equal(0.699f, Layer(-0.3f, 1000f, 2000f).Dim(1500f), 3); // half cover
         Assert.Equal(0.15f, Layer(0f, 2000f, 1500f).Dim(2050f), 3);     // top kept 100 m above the base
     }
-
-    [Fact]
-    public void CloudDimming_EnvirosLayerReplacesTheEnvironments()
-    {
-        Host.Reset();
-        var enviro = new GameObject("Enviro").AddComponent<EnviroManager>();
-        try
-        {
-            enviro.VolumetricClouds = new EnviroVolumetricCloudsModule
-            { settingsLayer1 = new EnviroCloudLayerSettings { coverage = 0f, bottomCloudsHeight = 500f, topCloudsHeight = 700f } };
-            var layer = CloudLayer.Read(new EnvironmentState { CloudsCoverage = -1f, CloudBottomHeight = 100f, CloudTopHeight = 200f });
-            Assert.True(layer.FromEnviro);
-            Assert.Equal(-1f, layer.Target);
-            Assert.Equal(1f, layer.Dim(400f), 3);
-            Assert.Equal(0.15f, layer.Dim(600f), 3);
-        }
-        finally { enviro.VolumetricClouds = null; }
-    }
 }
