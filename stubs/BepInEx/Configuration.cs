@@ -78,7 +78,11 @@ namespace BepInEx.Configuration
             {
                 var line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
-                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    section = line.Substring(1, line.Length - 2).Trim();
+                    continue;
+                }
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
                 var key = line.Substring(0, eq).Trim();

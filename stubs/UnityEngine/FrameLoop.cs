@@ -38,6 +38,10 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        internal static void Advance(float dt) { unscaledDeltaTime = dt; unscaledTime += dt; }
+        internal static void Advance(float dt)
+        {
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+        }
     }
 }

@@ -199,7 +199,11 @@ namespace UnityEngine
                 if (!go.activeInHierarchy) continue;
                 var t = go.transform;
                 int i = parts.Length - 1;
-                while (i >= 0 && t != null && t.name == parts[i]) { t = t.parent; i--; }
+                while (i >= 0 && t != null && t.name == parts[i])
+                {
+                    t = t.parent;
+                    i--;
+                }
                 if (i < 0 && (!name.StartsWith("/") || t == null)) return go;
             }
             return null;
@@ -277,7 +281,11 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             for (var t = p; t != null; t = t._parent) if (t == this) return; // no cycles
-            if (!worldPositionStays) { SetParentRaw(p); return; }
+            if (!worldPositionStays)
+            {
+                SetParentRaw(p);
+                return;
+            }
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             SetParentRaw(p);
@@ -302,7 +310,11 @@ namespace UnityEngine
         }
         internal Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.rotation = rotation;
+            this.position = position;
+        }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -333,7 +345,12 @@ namespace UnityEngine
             foreach (var part in path.Split('/'))
             {
                 Transform next = null;
-                foreach (var c in t.children) if (c.name == part) { next = c; break; }
+                foreach (var c in t.children)
+                {
+                    if (c.name != part) continue;
+                    next = c;
+                    break;
+                }
                 if (next == null) return null;
                 t = next;
             }

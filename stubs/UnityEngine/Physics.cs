@@ -12,7 +12,11 @@ namespace UnityEngine
         /// <summary>The world axis-aligned box around the collider.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         /// <summary>The first surface hit along the (unit) ray within maxDistance, or false.</summary>
-        internal virtual bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit) { hit = default; return false; }
+        internal virtual bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            return false;
+        }
     }
 
     public sealed class BoxCollider : Collider
