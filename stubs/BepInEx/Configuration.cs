@@ -13,15 +13,14 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly List<IConfigEntry> _entries = new List<IConfigEntry>();
-        // Values read from the file whose entry isn't bound yet; written back on every save until bound.
-        private readonly List<(string Section, string Key, string Raw)> _unbound = new List<(string, string, string)>();
+        /// <summary>The values read from the file, by section and key.</summary>
+        private readonly Dictionary<(string Section, string Key), string> _read = new Dictionary<(string, string), string>();
 
-        /// <summary>Reads the file at <paramref name="configPath"/> if it exists; writes it at once when asked to.</summary>
-        public ConfigFile(string configPath, bool saveOnInit)
+        /// <summary>Reads the file at <paramref name="configPath"/> if it exists.</summary>
+        public ConfigFile(string configPath)
         {
             _path = Path.GetFullPath(configPath);
             if (File.Exists(_path)) Read();
-            if (saveOnInit) Save();
         }
 
         /// <summary>
@@ -31,28 +30,20 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var existing = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (existing != null)
-                return existing as ConfigEntry<T> ?? throw new InvalidOperationException(
-                    $"[{section}] {key} is already bound as {existing.SettingType.Name}, not {typeof(T).Name}.");
+            if (existing != null) return (ConfigEntry<T>)existing;
 
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
-            int i = _unbound.FindIndex(u => u.Section == section && u.Key == key);
-            if (i >= 0)
-            {
-                if (TryParse(typeof(T), _unbound[i].Raw, out var read)) entry.Load((T)read);
-                _unbound.RemoveAt(i);
-            }
+            if (_read.TryGetValue((section, key), out var raw) && TryParse(typeof(T), raw, out var read)) entry.Load((T)read);
             _entries.Add(entry);
             Save();
             return entry;
         }
 
-        /// <summary>Writes every entry, bound or not yet bound, grouped by section.</summary>
+        /// <summary>Writes every bound entry, grouped by section.</summary>
         internal void Save()
         {
             var sb = new StringBuilder();
-            var sections = _entries.Select(e => e.Section).Concat(_unbound.Select(u => u.Section)).Distinct();
-            foreach (var section in sections)
+            foreach (var section in _entries.Select(e => e.Section).Distinct())
             {
                 if (sb.Length > 0) sb.AppendLine();
                 sb.Append('[').Append(section).AppendLine("]");
@@ -60,11 +51,6 @@ namespace BepInEx.Configuration
                 {
                     sb.AppendLine();
                     e.WriteTo(sb);
-                }
-                foreach (var u in _unbound.Where(u => u.Section == section))
-                {
-                    sb.AppendLine();
-                    sb.Append(u.Key).Append(" = ").AppendLine(u.Raw);
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
@@ -85,9 +71,7 @@ namespace BepInEx.Configuration
                 }
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
-                var key = line.Substring(0, eq).Trim();
-                _unbound.RemoveAll(u => u.Section == section && u.Key == key);   // the last one written counts
-                _unbound.Add((section, key, line.Substring(eq + 1).Trim()));
+                _read[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();   // the last one written counts
             }
         }
 
@@ -97,10 +81,7 @@ namespace BepInEx.Configuration
             var inv = CultureInfo.InvariantCulture;
             if (t == typeof(bool)) { if (bool.TryParse(s, out var b)) value = b; }
             else if (t == typeof(int)) { if (int.TryParse(s, NumberStyles.Integer, inv, out var i)) value = i; }
-            else if (t == typeof(float))
-            {
-                if (float.TryParse(s, NumberStyles.Float, inv, out var f) && !float.IsNaN(f) && !float.IsInfinity(f)) value = f;
-            }
+            else if (t == typeof(float)) { if (float.TryParse(s, NumberStyles.Float, inv, out var f)) value = f; }
             else if (t.IsEnum)
             {
                 var name = Enum.GetNames(t).FirstOrDefault(n => string.Equals(n, s, StringComparison.OrdinalIgnoreCase));
@@ -120,7 +101,6 @@ namespace BepInEx.Configuration
     {
         string Section { get; }
         string Key { get; }
-        Type SettingType { get; }
         void WriteTo(StringBuilder sb);
     }
 
@@ -145,7 +125,6 @@ namespace BepInEx.Configuration
 
         string IConfigEntry.Section => _section;
         string IConfigEntry.Key => _key;
-        Type IConfigEntry.SettingType => typeof(T);
 
         /// <summary>Raised when <see cref="Value"/> is set to a different value (after the file is saved).</summary>
         public event EventHandler SettingChanged;

@@ -42,7 +42,7 @@ namespace BepInEx
             Info = new PluginInfo { Metadata = meta };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             // The game folder is the working directory.
-            Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", meta.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", meta.GUID + ".cfg"));
         }
 
         public PluginInfo Info { get; }

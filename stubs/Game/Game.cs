@@ -15,7 +15,7 @@ namespace Assets.Scripts
         /// <summary>The scenery map being flown; null before one is loaded.</summary>
         public MapInfo CurrentMap { get; set; }
         public GameSettings Settings { get; } = new GameSettings();
-        public ResourceLoader ResourceLoader { get; set; } = new ResourceLoader();
+        public ResourceLoader ResourceLoader { get; set; }
 
         private void Awake() => Instance = this;
     }
@@ -30,8 +30,8 @@ namespace Assets.Scripts
     {
         private readonly string _folder;
 
-        /// <summary>Stand-in only: the game folder to read from; the working directory when null.</summary>
-        public ResourceLoader(string folder = null) => _folder = Path.GetFullPath(folder ?? Directory.GetCurrentDirectory());
+        /// <summary>Stand-in only: the game folder to read from.</summary>
+        public ResourceLoader(string folder) => _folder = folder;
 
         /// <summary>The text of a data file; a missing file throws.</summary>
         public string LoadText(string path, bool throwIfMissing) => File.ReadAllText(Path.Combine(_folder, path + ".xml"));

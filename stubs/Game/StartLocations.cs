@@ -30,19 +30,17 @@ namespace Assets.Scripts.Flight.StartLocations
         /// <summary>Reads one <c>&lt;Map id="..."&gt;</c> element of a start-location file of the given type.</summary>
         public MapStartingLocations(XElement map, StartLocationType type)
         {
-            MapId = (string)map.Attribute("id") ?? throw new FormatException($"{type} start locations: a <Map> without an id.");
+            MapId = (string)map.Attribute("id");
             foreach (var e in map.Elements("StartLocation"))
             {
-                var id = (string)e.Attribute("id") ?? throw new FormatException($"{type} start location without an id on map {MapId}.");
-                var dyn = (string)e.Attribute("dynamic");
+                var id = (string)e.Attribute("id");
                 StartingLocations.Add(new StartLocationData
                 {
                     Id = id,
                     DisplayName = (string)e.Attribute("name") ?? id,
-                    Position = ParseVector((string)e.Attribute("position") ?? throw new FormatException($"{type} start location {id} has no position."), id),
-                    Rotation = e.Attribute("rotation") != null ? ParseVector((string)e.Attribute("rotation"), id) : Vector3.zero,
-                    IsDynamicLocation = dyn != null && (bool.TryParse(dyn, out var d) ? d
-                        : throw new FormatException($"Start location {id}: dynamic='{dyn}' is not true or false.")),
+                    Position = ParseVector((string)e.Attribute("position")),
+                    Rotation = ParseVector((string)e.Attribute("rotation") ?? "0,0,0"),
+                    IsDynamicLocation = (bool?)e.Attribute("dynamic") ?? false,
                 });
             }
         }
@@ -50,14 +48,9 @@ namespace Assets.Scripts.Flight.StartLocations
         public string MapId { get; }
         public List<StartLocationData> StartingLocations { get; } = new List<StartLocationData>();
 
-        private static Vector3 ParseVector(string text, string id)
+        private static Vector3 ParseVector(string text)
         {
-            var parts = text.Split(',');
-            var v = new float[3];
-            if (parts.Length != 3) throw new FormatException($"Start location {id}: '{text}' is not x,y,z.");
-            for (int i = 0; i < 3; i++)
-                if (!float.TryParse(parts[i].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v[i]))
-                    throw new FormatException($"Start location {id}: '{text}' is not x,y,z.");
+            var v = Array.ConvertAll(text.Split(','), p => float.Parse(p, NumberStyles.Float, CultureInfo.InvariantCulture));
             return new Vector3(v[0], v[1], v[2]);
         }
     }

@@ -221,11 +221,6 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 center, extents;
-        public Bounds(Vector3 center, Vector3 size)
-        {
-            this.center = center;
-            extents = size * 0.5f;
-        }
         public Vector3 size => extents * 2f;
         public void SetMinMax(Vector3 min, Vector3 max)
         {

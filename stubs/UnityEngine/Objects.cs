@@ -193,7 +193,7 @@ namespace UnityEngine
         /// <summary>An active object by name; a "a/b" path is matched against the parents' names.</summary>
         public static GameObject Find(string name)
         {
-            var parts = name.Trim('/').Split('/');
+            var parts = name.Split('/');
             foreach (var go in all)
             {
                 if (!go.activeInHierarchy) continue;
@@ -204,7 +204,7 @@ namespace UnityEngine
                     t = t.parent;
                     i--;
                 }
-                if (i < 0 && (!name.StartsWith("/") || t == null)) return go;
+                if (i < 0) return go;
             }
             return null;
         }

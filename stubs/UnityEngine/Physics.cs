@@ -7,16 +7,13 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { Ignore = 1 }
 
-    public class Collider : Component
+    /// <summary>Abstract here: box colliders are the only kind the world is built of.</summary>
+    public abstract class Collider : Component
     {
         /// <summary>The world axis-aligned box around the collider.</summary>
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public abstract Bounds bounds { get; }
         /// <summary>The first surface hit along the (unit) ray within maxDistance, or false.</summary>
-        internal virtual bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
-        {
-            hit = default;
-            return false;
-        }
+        internal abstract bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit);
     }
 
     public sealed class BoxCollider : Collider
