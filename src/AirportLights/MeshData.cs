@@ -141,8 +141,8 @@ namespace AirportLights
                 int here = hub + 1 + i;
                 int next = hub + 1 + (i + 1) % sides;
                 T.Add(hub);
-                T.Add(flip ? here : next);
                 T.Add(flip ? next : here);
+                T.Add(flip ? here : next);
             }
         }
 

@@ -92,21 +92,25 @@ namespace AirportLights
             if (!string.IsNullOrEmpty(def.AnchorLoader))
             {
                 if (!TryAnchor(def, out var at, out var axis, out var root, out var why, log)) { ap.State = why; return false; }
-                // Projected with the previous mapping, before Pivot and Yaw are replaced, so d
-                // measures how far the anchor moved the table.
-                var proj = ap.Map(def.AnchorPosition);
-                // Read before Yaw is overwritten below, so dh is the turn relative to the old
-                // mapping.
-                var h = def.AnchorHeading + ap.Yaw;
-                ap.PivotFrom = def.AnchorPosition; ap.PivotTo = at;
-                ap.Yaw = Mathf.DeltaAngle(def.AnchorHeading, axis);
-                ap.Anchored = true;
-                ap.AnchorRoot = root;
-                var d = at - proj; var pd = d.magnitude; var dh = Mathf.DeltaAngle(h, axis);
-                log.AppendLine($"  anchor {def.AnchorLoader}/{def.AnchorPath} at ({at.x:F1}, {at.y:F1}, {at.z:F1}), axis {axis:F2} deg; " +
-                    (pd < 0.5f && Mathf.Abs(dh) < 0.1f ? "matches the table" : $"table moved by {pd:F1} m and turned {dh:F2} deg to match"));
-                // Only a log line; the anchor is still used.
-                if (pd > 500f) log.AppendLine("  WARNING: the anchor is far from where the table expects it (game updated?).");
+                // A loaded anchor object without the anchor path gives no root: the table is used as is.
+                if (root != null)
+                {
+                    // Projected with the previous mapping, before Pivot and Yaw are replaced, so d
+                    // measures how far the anchor moved the table.
+                    var proj = ap.Map(def.AnchorPosition);
+                    // Read before Yaw is overwritten below, so dh is the turn relative to the old
+                    // mapping.
+                    var h = def.AnchorHeading + ap.Yaw;
+                    ap.PivotFrom = def.AnchorPosition; ap.PivotTo = at;
+                    ap.Yaw = Mathf.DeltaAngle(def.AnchorHeading, axis);
+                    ap.Anchored = true;
+                    ap.AnchorRoot = root;
+                    var d = at - proj; var pd = d.magnitude; var dh = Mathf.DeltaAngle(h, axis);
+                    log.AppendLine($"  anchor {def.AnchorLoader}/{def.AnchorPath} at ({at.x:F1}, {at.y:F1}, {at.z:F1}), axis {axis:F2} deg; " +
+                        (pd < 0.5f && Mathf.Abs(dh) < 0.1f ? "matches the table" : $"table moved by {pd:F1} m and turned {dh:F2} deg to match"));
+                    // Only a log line; the anchor is still used.
+                    if (pd > 500f) log.AppendLine("  WARNING: the anchor is far from where the table expects it (game updated?).");
+                }
             }
             foreach (var name in def.ScanLoaders)
             {
@@ -235,7 +239,7 @@ namespace AirportLights
         }
 
         /// Where the loaded airport actually is, read off the game's own object rather than the table's
-        /// word for it.
+        /// word for it. A loaded object without the anchor path gives true with no anchor.
         static bool TryAnchor(AirportDef def, out Vector3 pos, out float heading, out Transform anchor, out string why, StringBuilder log)
         {
             pos = Vector3.zero; heading = 0; anchor = null;
@@ -247,7 +251,7 @@ namespace AirportLights
             if (o == null || !o.activeInHierarchy) { why = "waiting for " + def.AnchorLoader + " to load"; return false; }
             // An empty AnchorPath anchors on the loaded object itself.
             var t = string.IsNullOrEmpty(def.AnchorPath) ? o.transform : o.transform.Find(def.AnchorPath);
-            if (t == null) { why = def.AnchorLoader + " has no " + def.AnchorPath + " (game updated?)"; Plugin.LogOnce("anchor-path-" + def.Name, "Airport Lights: '" + def.AnchorLoader + "' has no '" + def.AnchorPath + "'; using the table as is."); return false; }
+            if (t == null) { why = ""; Plugin.LogOnce("anchor-path-" + def.Name, "Airport Lights: '" + def.AnchorLoader + "' has no '" + def.AnchorPath + "'; using the table as is."); return true; }
             // The bundle is in the floating-origin frame; everything else here is the shipped table's frame
             anchor = o.transform; pos = t.position + Offset;
             // AnchorAxis is in the anchor's local space; its vertical part is dropped so the

@@ -10,7 +10,7 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off = 0 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum BlendMode { Zero = 0, One = 1 }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0 }
 }
 
@@ -58,6 +58,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var v) ? v : default;
         public void SetFloat(string name, float value) => _floats[name] = value;
+        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);

@@ -30,6 +30,19 @@ public class FixtureFieldTests
     }
 
     [Fact]
+    public void Lenses_FaceTheirNormal_AlphaBlended()
+    {
+        // Both windings of u and v: each triangle's front (clockwise, as the engine culls) faces the normal asked for.
+        var mesh = new MeshData();
+        mesh.Polygon(Vector3.zero, Vector3.forward, Vector3.right, 1f, 8, Vector3.up);
+        mesh.Polygon(Vector3.zero, Vector3.right, Vector3.forward, 1f, 8, Vector3.up);
+        for (int i = 0; i < mesh.T.Count; i += 3)
+            Assert.True(Vector3.Cross(mesh.V[mesh.T[i + 1]] - mesh.V[mesh.T[i]], mesh.V[mesh.T[i + 2]] - mesh.V[mesh.T[i]]).y > 0f);
+        var glass = Valdaren.Shared.ParticleMaterials.Create("Lenses", null, false, 2010);
+        Assert.Equal((5f, 10f), (glass.GetFloat("_SrcBlend"), glass.GetFloat("_DstBlend"))); // SrcAlpha, OneMinusSrcAlpha
+    }
+
+    [Fact]
     public void Glow_FadesAsTheFixturesLensGrowsOnScreen()
     {
         // An edge lamp's 0.13 m lens at 0.001 m a pixel: 6.3 px from 20 m (glow gone), 2.2 px from 60 m (glow at 81%).

@@ -87,6 +87,12 @@ public class JobTests
         var far = Look.Near(Look.T30 + shift, 14f);
         Assert.Equal((8, 0), (near.Count(Look.Green), near.Count(Look.Amber)));
         Assert.Equal((8, 2), (far.Count(Look.Red), far.Count(Look.Amber)));
+
+        // The runway object gone from Daland's loader (a game update): surveyed on the table as it is.
+        Host.Start(change: () => World.Loader.transform.Find("DalandBase/GA_Airport/GA_Runway").SetParent(null, true));
+        Host.Run(10);
+        Assert.Equal("214 lights, surveyed", Host.Rows()["Daland Airfield"]);
+        Assert.Equal((8, 8), (Look.Near(Look.T12, 14f).Count(Look.Green), Look.Near(Look.T30, 14f).Count(Look.Red)));
     }
 
     [Fact]

@@ -60,13 +60,14 @@ namespace Valdaren.Shared
 
             // Transparent surface; additive or alpha-blended by the flag.
             if (m.HasProperty("_Surface")) m.SetFloat("_Surface", 1f);
-            if (m.HasProperty("_Blend")) m.SetFloat("_Blend", 2f);
-            if (m.HasProperty("_SrcBlend")) m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.One);
+            if (m.HasProperty("_Blend")) m.SetFloat("_Blend", additive ? 2f : 0f);
+            if (m.HasProperty("_SrcBlend")) m.SetFloat("_SrcBlend", additive ? (float)UnityEngine.Rendering.BlendMode.One : (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
             // With the flag, colour is added (One, One) and depth isn't written, so overlapping
-            // glows brighten each other rather than hiding one another.
-            if (m.HasProperty("_DstBlend")) m.SetFloat("_DstBlend", additive ? (float)UnityEngine.Rendering.BlendMode.One : (float)UnityEngine.Rendering.BlendMode.Zero);
+            // glows brighten each other rather than hiding one another; without it, colour is
+            // blended by alpha (SrcAlpha, OneMinusSrcAlpha).
+            if (m.HasProperty("_DstBlend")) m.SetFloat("_DstBlend", additive ? (float)UnityEngine.Rendering.BlendMode.One : (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             if (m.HasProperty("_SrcBlendAlpha")) m.SetFloat("_SrcBlendAlpha", additive ? (float)UnityEngine.Rendering.BlendMode.Zero : (float)UnityEngine.Rendering.BlendMode.One);
-            if (m.HasProperty("_DstBlendAlpha")) m.SetFloat("_DstBlendAlpha", additive ? (float)UnityEngine.Rendering.BlendMode.One : (float)UnityEngine.Rendering.BlendMode.Zero);
+            if (m.HasProperty("_DstBlendAlpha")) m.SetFloat("_DstBlendAlpha", additive ? (float)UnityEngine.Rendering.BlendMode.One : (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             if (m.HasProperty("_ZWrite")) m.SetFloat("_ZWrite", additive ? 0f : 1f);
             // Culling off, so a billboard is drawn whichever face the camera sees.
             if (m.HasProperty("_Cull")) m.SetFloat("_Cull", (float)UnityEngine.Rendering.CullMode.Off);
@@ -86,7 +87,7 @@ namespace Valdaren.Shared
                     "_COLOROVERLAY_ON", "_COLORCOLOR_ON", "_COLORADDSUBDIFF_ON", "_NORMALMAP", "_EMISSION" })
                 m.DisableKeyword(k);
 
-            m.SetOverrideTag("RenderType", additive ? "Transparent" : "Opaque");
+            m.SetOverrideTag("RenderType", "Transparent");
             // 3000 is Unity's Transparent queue; Additive's default offset draws these after
             // ordinary transparents at 3010.
             m.renderQueue = renderQueue;
