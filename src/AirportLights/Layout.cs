@@ -87,9 +87,8 @@ namespace AirportLights
                 // When SP1 lights are kept, -1 makes the edge loop below run zero times. Otherwise
                 // 1000 m gives ceil(16.7) = 17 intervals, so 18 lamps per side at about 58.8 m,
                 // both ends included.
-                int EdgeCount() => keptSp1 ? -1 : Mathf.Max(2, Mathf.CeilToInt(length / 60f));
                 var sides = new[] { -1, 1 };
-                int nEdge = EdgeCount();
+                int nEdge = keptSp1 ? -1 : Mathf.Max(2, Mathf.CeilToInt(length / 60f));
                 for (int k = 0; k <= nEdge; k++)
                 {
                     float along = length * k / nEdge;
@@ -121,7 +120,7 @@ namespace AirportLights
                         var p = a + fwd * along + right * lat;
                         var g = Probe(p);
                         // Pavement lamps stay at pad level if the ground there is lower.
-                        float baseY = ((paved ? Mathf.Max(g.Known ? g.Y : e.y, e.y) : (g.Known ? g.Y : e.y))) + 0.3f;
+                        float baseY = (paved ? Mathf.Max(g.Known ? g.Y : e.y, e.y) : (g.Known ? g.Y : e.y)) + 0.3f;
                         float groundY = g.Known ? g.Y : e.y;
                         p.y = baseY;
                         // Inset means the pad is less than 0.25 m above the ground there, so the
@@ -178,7 +177,7 @@ namespace AirportLights
                 // Approach lights out from each threshold: a bar per station, a crossbar at 300 m,
                 // sequenced flashers where the system has them; a REIL pair where the system calls
                 // for it or at least half the stations had to be left out.
-                foreach (var (end, along, direction) in new[] { (rw.A, a, fwd), (rw.B, b, -fwd) })
+                foreach (var (end, threshold, direction) in new[] { (rw.A, a, fwd), (rw.B, b, -fwd) })
                 {
                     var perp = new Vector3(direction.z, 0f, -direction.x);
                     var kind = (o.Approach && paved) ? end.Approach : Approach.None;
@@ -191,16 +190,16 @@ namespace AirportLights
                     foreach (var spec in stations)
                     {
                         nAppr++;
-                        var centre = along - direction * spec.Distance;
+                        var centre = threshold - direction * spec.Distance;
                         var cg = Probe(centre);
                         // Unknown ground keeps the station at threshold height. Only known ground
                         // that is too high, too low or blocked drops it.
-                        if (cg.Known && (cg.Y > along.y + MaxRise || cg.Blocked || cg.Y < along.y - MaxDrop))
+                        if (cg.Known && (cg.Y > threshold.y + MaxRise || cg.Blocked || cg.Y < threshold.y - MaxDrop))
                         { skipped++; continue; }
                         // The lamp aims for threshold + 0.5 m but stays between 0.5 and 8 m above
                         // its own ground. Threshold 100 m: ground 95 gives 100.5, ground 90 gives
                         // 98, ground 103 gives 103.5.
-                        float lampY = cg.Known ? Mathf.Max(cg.Y + 0.5f, Mathf.Min(along.y + 0.5f, cg.Y + 8f)) : along.y + 0.5f;
+                        float lampY = cg.Known ? Mathf.Max(cg.Y + 0.5f, Mathf.Min(threshold.y + 0.5f, cg.Y + MaxPole)) : threshold.y + 0.5f;
                         foreach (float lat in spec.Laterals)
                         {
                             var p = centre + perp * lat;
@@ -214,7 +213,7 @@ namespace AirportLights
                         }
                         if (spec.Laterals.Length > 0 || spec.Flasher >= 0)
                         {
-                            float stationBase = cg.Known ? cg.Y : along.y;
+                            float stationBase = cg.Known ? cg.Y : threshold.y;
                             float span = spec.Laterals.Length > 0 ? Mathf.Max(Mathf.Abs(spec.Laterals.Min()), Mathf.Abs(spec.Laterals.Max())) : 0.3f;
                             // The bar prop is at least 0.3 m high. Flasher-only stations get a 0.3
                             // m half span.
@@ -228,9 +227,9 @@ namespace AirportLights
                     {
                         foreach (int side in new[] { -1, 1 })
                         {
-                            var p = along + perp * (side * (hw + 12f));
+                            var p = threshold + perp * (side * (hw + 12f));
                             var g = Probe(p);
-                            float baseY = g.Known ? g.Y : along.y;
+                            float baseY = g.Known ? g.Y : threshold.y;
                             p.y = baseY + 0.8f;
                             if (kind == Approach.Odals)
                             {
@@ -256,9 +255,9 @@ namespace AirportLights
                         // The innermost unit lands hw + 12 m from the centreline, since it sits 14
                         // x scale back toward the runway from foot.
                         float draw = hw + 12f + 14f * scale;
-                        var foot = along + direction * pd + inboard * draw;
+                        var foot = threshold + direction * pd + inboard * draw;
                         var fg = Probe(foot);
-                        foot.y = fg.Known ? fg.Y : along.y;
+                        foot.y = fg.Known ? fg.Y : threshold.y;
                         float[] laterals = { -14f * scale, -4f * scale, 4f * scale, 14f * scale };
                         float gs = end.GlideSlope;
                         // The units step from high angle to low across the set. gs = 3 gives 3.5,
@@ -319,7 +318,7 @@ namespace AirportLights
                         var head = foot + Vector3.up * 9.7f + dir * 0.55f + right * (0.7f * side);
                         // Both heads share one aim point 16 m out, but only the left head carries
                         // the ground pool, so each pole casts one.
-                        fixtures.Add(new Fixture { P = head, Dir = dir, Kind = Kind.Flood, Intensity = 0.9f, Pool = side < 0, PoolPos = aim, PoolSize = MaxDrop, PoolHeading = heading, Base = foot.y });
+                        fixtures.Add(new Fixture { P = head, Dir = dir, Kind = Kind.Flood, Intensity = 0.9f, Pool = side < 0, PoolPos = aim, PoolSize = 30f, PoolHeading = heading, Base = foot.y });
                     }
                     props.Add(new PropSpec { Kind = PropKind.FloodPole, Foot = foot, Heading = heading, Height = 10f });
                 }
@@ -396,7 +395,7 @@ namespace AirportLights
 
             if (here.Known)
             {
-                for (float r = 6f; r <= MaxDrop; r += 6f)
+                for (float r = 6f; r <= 30f; r += 6f)
                 {
                     for (int k = 0; k < 8; k++)
                     {
