@@ -102,10 +102,10 @@ internal sealed class FixtureField : IDisposable
                 continue;
             }
 
-            var d = ap.Centre;
-            var centre = new Vector2(d.x - f.CameraAbs.x, d.z - f.CameraAbs.z).magnitude;
+            var centre = ap.Centre;
+            var distance = new Vector2(centre.x - f.CameraAbs.x, centre.z - f.CameraAbs.z).magnitude;
 
-            if (centre > f.Distance + FreeMargin)
+            if (distance > f.Distance + FreeMargin)
             {
                 if (_chunks.ContainsKey(ap))
                 {
@@ -121,7 +121,7 @@ internal sealed class FixtureField : IDisposable
                 Free(ap);
                 // Anything already built is freed first. FixturesDirty stays set, so the build
                 // starts once the airport is surveyed and inside the build range.
-                if (!ap.Surveyed || centre > f.Distance + BuildMargin)
+                if (!ap.Surveyed || distance > f.Distance + BuildMargin)
                 {
                     continue;
                 }
@@ -478,7 +478,6 @@ internal sealed class FixtureField : IDisposable
         // Right is fwd turned a quarter clockwise seen from above: forward (0,0,1) gives right
         // (1,0,0).
         var right = new Vector3(fwd.z, 0f, -fwd.x);
-        var up = Vector3.up;
 
         // Built relative to the chunk origin, so the mesh stores small
         // coordinates.
@@ -557,9 +556,9 @@ internal sealed class FixtureField : IDisposable
                 // The floodlight is only a lens quad, 0.54 by 0.44, set just behind the lamp and
                 // facing along Dir.
                 var at = lamp - fwd * 0.085f;
-                var s = right * 0.27f;
-                var up2 = up * 0.22f;
-                _lens.Quad(at - s - up2, at - s + up2, at + s + up2, at + s - up2, fwd);
+                var halfWidth = right * 0.27f;
+                var halfHeight = Vector3.up * 0.22f;
+                _lens.Quad(at - halfWidth - halfHeight, at - halfWidth + halfHeight, at + halfWidth + halfHeight, at + halfWidth - halfHeight, fwd);
                 break;
             }
         }
@@ -569,7 +568,7 @@ internal sealed class FixtureField : IDisposable
     /// Example by distance: 1000 gives white; 500 gives white for odd Seq and red for even Seq; 200
     /// gives red.
     /// </summary>
-    private static UnityEngine.Color CentreColour(float remaining, int seq)
+    private static Color CentreColour(float remaining, int seq)
     {
         if (remaining >= 900f)
         {
@@ -600,7 +599,7 @@ internal sealed class FixtureField : IDisposable
         // Stem height is at least 0.12 so the base, stem and cap never overlap. The lens fills the
         // gap between the stem top (b - 0.06) and the cap (b + 0.06).
         var b = Mathf.Max(0.12f, lamp.y - foot.y);
-        var apparent = new Vector3(foot.x, foot.y + b, foot.z);
+        var lensCentre = new Vector3(foot.x, foot.y + b, foot.z);
 
         var m = Matrix4x4.TRS(foot, Quaternion.LookRotation(fwd, Vector3.up), Vector3.one);
         _body.Box(m,
@@ -616,20 +615,20 @@ internal sealed class FixtureField : IDisposable
             new Vector3(-0.058f, b + 0.06f, -0.058f),
             new Vector3(0.058f, b + 0.085f, 0.058f));
 
-        var front1 = apparent - Vector3.up * 0.06f;
-        var back1 = apparent + Vector3.up * 0.06f;
+        var lensBottom = lensCentre - Vector3.up * 0.06f;
+        var lensTop = lensCentre + Vector3.up * 0.06f;
 
         if (front.Equals(back))
         {
             _lens.Colour = front;
-            _lens.PrismWalls(front1, back1, right, fwd, 0.065f, 8, null);
+            _lens.PrismWalls(lensBottom, lensTop, right, fwd, 0.065f, 8, null);
         }
         else
         {
             // Walls facing more than 0.2 along fwd take front, walls below -0.2 take back, and
             // those between blend: a dot of 0 gives halfway, and 0.1 gives a quarter of the way to
             // back.
-            _lens.PrismWalls(front1, back1, right, fwd, 0.065f, 8,
+            _lens.PrismWalls(lensBottom, lensTop, right, fwd, 0.065f, 8,
                 n => { var d = Vector3.Dot(n, fwd); return d > 0.2f ? front : d < -0.2f ? back : Lerp(front, back, 0.5f - d * 2.5f); });
         }
     }
