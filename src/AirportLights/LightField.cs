@@ -276,8 +276,7 @@ internal sealed class LightField : System.IDisposable
                         // Full pool strength to 2500 m, zero at 4000 m; at 3250 m k is 0.5.
                         float k = Mathf.Clamp01(1f - (d - 2500f) / 1500f);
                         // Pool positions are shifted by the floating origin.
-                        var poolWorld = fx.PoolPos - off;
-                        poolBuf[poolCount].position = poolWorld;
+                        poolBuf[poolCount].position = fx.PoolPos - off;
                         poolBuf[poolCount].rotation3D = new Vector3(0f, fx.PoolHeading, 0f);
                         poolBuf[poolCount].startSize3D = new Vector3(fx.PoolSize, 1f, fx.PoolSize * 1.3f);
                         poolBuf[poolCount].startColor = Rgb(Layout.FloodColour, k * night);
@@ -347,13 +346,13 @@ internal sealed class LightField : System.IDisposable
             _near.Sort((x, y) => x.Dist.CompareTo(y.Dist));
             for (int k = 0; k < _near.Count && used < max; k++, used++)
             {
-                var (ap, i, _) = _near[k];
+                var (ap, i, dist) = _near[k];
                 // _near is sorted nearest first, so the first entry past 450 m ends the loop.
                 // Breaking here leaves used unincremented for it.
-                if (_near[k].Dist > 450f) break;
+                if (dist > 450f) break;
                 var fx = ap.Fixtures[i];
                 // Fade from 300 to 450 m so the spot retires smoothly.
-                float spotK = Mathf.Clamp01(1f - (_near[k].Dist - 300f) / 150f);
+                float spotK = Mathf.Clamp01(1f - (dist - 300f) / 150f);
                 var s = Spot(used);
                 s.transform.position = fx.P - f.Offset;
                 s.transform.rotation = Quaternion.LookRotation(fx.PoolPos - fx.P, Vector3.up);

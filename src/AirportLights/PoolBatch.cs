@@ -102,8 +102,8 @@ namespace AirportLights
             _renderer.sharedMaterial = _material;
             _renderer.shadowCastingMode = ShadowCastingMode.Off;
             _renderer.receiveShadows = false;
-            _renderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
-            _renderer.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
+            _renderer.lightProbeUsage = LightProbeUsage.Off;
+            _renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
             _renderer.enableGPUInstancing = false;
             _renderer.minParticleSize = 0f;
             _renderer.maxParticleSize = 1f;

@@ -190,21 +190,21 @@ namespace AirportLights
             // placed above stay up without the mesh.
             if (data.Count > 0 && EnsureMaterial())
             {
-                var fixtures = new GameObject("Structures");
-                fixtures.transform.SetParent(go.transform, false);
+                var structures = new GameObject("Structures");
+                structures.transform.SetParent(go.transform, false);
                 Mesh mesh = data.ToMesh("AirportLights Structures " + ap.Def.Name);
                 // Tracked so DestroyMesh and Clear can free it.
                 _meshes[ap] = mesh;
 
-                var f = fixtures.AddComponent<MeshFilter>();
+                var f = structures.AddComponent<MeshFilter>();
                 f.sharedMesh = mesh;
-                var mr = fixtures.AddComponent<MeshRenderer>();
+                var mr = structures.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = _metal;
 
                 // Shadow-casting opaque geometry; the lights' own pool draws after opaques.
                 mr.shadowCastingMode = ShadowCastingMode.On;
                 mr.receiveShadows = true;
-                mr.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
+                mr.lightProbeUsage = LightProbeUsage.Off;
             }
         }
 

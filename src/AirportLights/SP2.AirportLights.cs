@@ -224,10 +224,10 @@ public class Plugin : BaseUnityPlugin
             return;
         }
 
-        var aboveOrigin = Survey.Offset;
+        var offset = Survey.Offset;
         // Airport positions are absolute, so the camera is moved out by the floating origin offset
         // to compare with them.
-        var camAbs = cam.transform.position + aboveOrigin;
+        var camAbs = cam.transform.position + offset;
 
         // Island airports are placed once their island's offset is known; checked every 2s.
         if (Time.unscaledTime >= _nextIslandCheck)
@@ -282,7 +282,7 @@ public class Plugin : BaseUnityPlugin
         if (LightFixtures.Value)
             _fixtures.Update(_airports, new FixtureField.Frame
             {
-                Camera = cam, CameraAbs = camAbs, Offset = aboveOrigin,
+                Camera = cam, CameraAbs = camAbs, Offset = offset,
                 Night = _night, Tint = tint, Distance = distance,
             });
         else
@@ -292,7 +292,7 @@ public class Plugin : BaseUnityPlugin
         var frame = new LightField.Frame
         {
             Camera = camAbs,
-            Offset = aboveOrigin,
+            Offset = offset,
             MetresPerPixel = 2 * halfSpan / Mathf.Max(1, cam.pixelHeight),
             SizeScale = LightSize.Value / 3f,
             FarClip = cam.farClipPlane * 0.98f,

@@ -127,13 +127,13 @@ namespace AirportLights
                 }
             }
             // Where the ground is, measured at the middle of the main runway.
-            var mid = def.Runways[0];
-            var msAt = ap.Map((mid.A.Threshold + mid.B.Threshold) * 0.5f);
-            var g = Probe(msAt);
+            var main = def.Runways[0];
+            var middle = ap.Map((main.A.Threshold + main.B.Threshold) * 0.5f);
+            var g = Probe(middle);
             // Returning false makes the survey get asked again once terrain has loaded.
             if (!g.Known) { ap.State = "waiting for the ground to load"; return false; }
             // Only logged; the 25 m tolerance does not change the mapping.
-            if (Mathf.Abs(g.Y - msAt.y) > 25f) log.AppendLine($"  ground at the runway middle is {g.Y:F1} m, table says {msAt.y:F1} m: using the ground.");
+            if (Mathf.Abs(g.Y - middle.y) > 25f) log.AppendLine($"  ground at the runway middle is {g.Y:F1} m, table says {middle.y:F1} m: using the ground.");
             // Measuring needs the anchor's object to cast against, so unanchored airports keep
             // their table runways.
             if (def.MeasureRunways && ap.AnchorRoot != null)

@@ -46,7 +46,7 @@ namespace Valdaren.Shared
 
             // Null entries are dropped. GroupBy keeps first-seen order, so a catalogue entry wins
             // over a registered one with the same id. Entries with a null id collapse into one.
-            return found.Where(l => l != null).GroupBy(l => l.Id).Select(g2 => g2.First()).ToList();
+            return found.Where(l => l != null).GroupBy(l => l.Id).Select(same => same.First()).ToList();
         }
 
         /// <summary>How many starts the registry carries for this map. -1 if it can't be reached.</summary>
